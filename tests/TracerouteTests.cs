@@ -2,7 +2,6 @@ using System.Threading.Tasks;
 using BQ.Runtime.Shared.Data;
 using BQ.Runtime.Shared.Tests;
 using DORDAVIA.Data;
-using DORDAVIA.Tests;
 using UnityEngine;
 using Xunit;
 
@@ -59,11 +58,11 @@ namespace BQ.Tests
         public async Task RunsOnlyOnWindows()
         {
             var config = new ConfigTracerouteTest { host = "127.0.0.1" };
+            var test = TracerouteTest.Create(config);
             Application.platform = RuntimePlatform.LinuxPlayer;
             try
             {
                 Assert.Null(TracerouteTest.Create(config));
-                var test = new TracerouteWindowsTest(config);
                 Assert.False(await test.PerformTest());
                 Assert.Empty(((TracerouteResult)test.GetResult()).hops);
             }
