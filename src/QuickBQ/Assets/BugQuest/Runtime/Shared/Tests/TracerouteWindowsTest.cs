@@ -150,8 +150,7 @@ namespace DORDAVIA.Tests
                             ICMP_ECHO_REPLY reply;
                             try
                             {
-                                reply = (ICMP_ECHO_REPLY)Marshal.PtrToStructure(handle.AddrOfPinnedObject(),
-                                    typeof(ICMP_ECHO_REPLY))!;
+                                reply = Marshal.PtrToStructure<ICMP_ECHO_REPLY>(handle.AddrOfPinnedObject());
                             }
                             finally
                             {
