@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
@@ -88,7 +87,7 @@ namespace DORDAVIA.Tests
                 
                     // Shuffle the IP addresses to randomize the test targets.
                     var rng = new System.Random();
-                    var shuffledIPAddresses = new List<IPAddress>(ipAddresses).OrderBy(x => rng.Next()).ToArray();
+                    var shuffledIPAddresses = ipAddresses.OrderBy(x => rng.Next()).ToArray();
                     bool gotAnIp = false;
                     foreach (var resolvedIp in shuffledIPAddresses)
                     {
