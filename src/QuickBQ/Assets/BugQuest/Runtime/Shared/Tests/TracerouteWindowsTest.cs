@@ -44,7 +44,7 @@ namespace DORDAVIA.Tests
 
         public override bool WasSuccessful()
         {
-           return this._result.destinationReached;
+            return _result.destinationReached;
         }
         
         /// <summary>
