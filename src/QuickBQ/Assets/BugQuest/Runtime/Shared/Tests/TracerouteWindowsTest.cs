@@ -24,9 +24,9 @@ namespace DORDAVIA.Tests
             RegisterFactory(static (config) => new TracerouteWindowsTest(config));
         }
 
-        public TracerouteWindowsTest(ConfigTracerouteTest tracerouteTest) : base(tracerouteTest)
+        public TracerouteWindowsTest(ConfigTracerouteTest config) : base(config)
         {
-            _tracerouteConfig = tracerouteTest;
+            _tracerouteConfig = config;
             _result = new TracerouteResult();
             _platforms.Add(RuntimePlatform.WindowsEditor);
             _platforms.Add(RuntimePlatform.WindowsPlayer);
